@@ -85,7 +85,7 @@ namespace YouTubeStandIn
 			{
 				string id = context.Request.QueryString["v"] ?? context.Request.QueryString["id"] ?? string.Empty;
 				string videoFolder = Path.Combine(_folder, id);
-				if (id.Length == 0 || id.IndexOfAny(Path.GetInvalidFileNameChars()) != -1 || id.StartsWith(".") || !Directory.Exists(videoFolder))
+				if (!File.Exists(Path.Combine(videoFolder, "title.txt")))
 				{
 					response.StatusCode = 404;
 				}
