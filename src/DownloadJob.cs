@@ -194,8 +194,8 @@ namespace YouTubeDownloader
 
 		/// <summary>
 		/// Returns the first free name among "name.ext", "name (1).ext" up to "name (9999).ext";
-		/// e.g. with "Clip.mp4" present it yields "Clip (1).mp4". The file is created later,
-		/// outside the lock.
+		/// e.g. with "Clip.mp4" present it yields "Clip (1).mp4". The name is reserved by creating
+		/// the file empty inside the lock; the download or ffmpeg then overwrites it.
 		/// </summary>
 		private string GetUniqueFilePath(string directoryPath, string fileName, string extension)
 		{
@@ -216,6 +216,7 @@ namespace YouTubeDownloader
 					string path = Path.Combine(directoryPath, fileName2 + "." + extension);
 					if (!File.Exists(path))
 					{
+						File.Create(path).Dispose();
 						return path;
 					}
 				}
@@ -455,10 +456,10 @@ namespace YouTubeDownloader
 
 					Process p = new Process();
 					// Paths are quoted so spaces survive; Mp3BitRate is taken as kbit/s through
-					// the "k" suffix.
+					// the "k" suffix. "-y" overwrites the empty file that reserved the output name.
 					p.StartInfo = new ProcessStartInfo(
 						ffmpegFilePath,
-						"-i \"" + destinationFilePath + "\" " +
+						"-y -i \"" + destinationFilePath + "\" " +
 						"-ab " + Settings.Default.Mp3BitRate + "k " +
 						"\"" + outputMp3FilePath + "\"");
 
@@ -498,6 +499,7 @@ namespace YouTubeDownloader
 						TryToDelete(outputMp3FilePath);
 						Status = DownloadJobStatus.Failed;
 					}
+					p.Dispose();
 				}
 
 				// Because Status keeps reading Cancelling while the cancel event is set, even a
