@@ -23,8 +23,7 @@ namespace YouTubeDownloader
 
 		static DependencyImage()
 		{
-			FrameworkPropertyMetadata imagePropertyMetadata = new FrameworkPropertyMetadata(null);
-			ImageProperty = DependencyProperty.RegisterAttached("Image", typeof(ImageSource), typeof(DependencyImage), imagePropertyMetadata);
+			ImageProperty = DependencyProperty.RegisterAttached("Image", typeof(ImageSource), typeof(DependencyImage), new FrameworkPropertyMetadata(null));
 		}
 	}
 }

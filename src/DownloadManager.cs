@@ -47,8 +47,7 @@ namespace YouTubeDownloader
 		{
 			lock (_jobs)
 			{
-				bool result = _jobs.Any((DownloadJob x) => { return x.IsProgressStatus || (x.Status == DownloadJobStatus.Queued); });
-				return result;
+				return _jobs.Any((DownloadJob x) => { return x.IsProgressStatus || (x.Status == DownloadJobStatus.Queued); });
 			}
 		}
 

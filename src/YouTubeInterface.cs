@@ -215,10 +215,9 @@ namespace YouTubeDownloader
 			{
 				extract = Regex.Match(html, @"ytplayer\.config = (.+);", RegexOptions.None).Groups[1].ToString();
 			}
-			html = extract;
 
 			JavaScriptSerializer javascriptSerializer = new JavaScriptSerializer();
-			Dictionary<string, object> json = (Dictionary<string, object>)javascriptSerializer.DeserializeObject(html);
+			Dictionary<string, object> json = (Dictionary<string, object>)javascriptSerializer.DeserializeObject(extract);
 			Dictionary<string, object> jsonArgs = (Dictionary<string, object>)json["args"];
 			string encodedUrl = (string)jsonArgs["url_encoded_fmt_stream_map"];
 
