@@ -203,17 +203,17 @@ namespace YouTubeDownloader
 			{
 				for (int index = 0; index < 10000; ++index)
 				{
-					string fileName2;
+					string candidateFileName;
 					if (index == 0)
 					{
-						fileName2 = fileName;
+						candidateFileName = fileName;
 					}
 					else
 					{
-						fileName2 = string.Format("{0} ({1})", fileName, index);
+						candidateFileName = string.Format("{0} ({1})", fileName, index);
 					}
 
-					string path = Path.Combine(directoryPath, fileName2 + "." + extension);
+					string path = Path.Combine(directoryPath, candidateFileName + "." + extension);
 					if (!File.Exists(path))
 					{
 						File.Create(path).Dispose();

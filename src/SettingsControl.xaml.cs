@@ -47,9 +47,9 @@ namespace YouTubeDownloader {
                 Settings.Default.AudioBitrate);
             // The stored format is matched by Equals against each listed format. If none matches,
             // nothing is selected and OK fails validation until the user picks one.
-            foreach (Object _quality in this._videoFormat.Items) {
-                if (_quality.Equals(quality)) {
-                    _videoFormat.SelectedItem = _quality;
+            foreach (Object item in this._videoFormat.Items) {
+                if (item.Equals(quality)) {
+                    _videoFormat.SelectedItem = item;
                     break;
                 }
             }

@@ -195,12 +195,12 @@ namespace YouTubeDownloader
 		/// Tries three page patterns in turn, then strips backslashes, HTML-escapes quotes and
 		/// angle brackets and turns "+" into a space.
 		/// </summary>
-		private static string GetTitle(string RssDoc)
+		private static string GetTitle(string html)
 		{
-			string sTitle = Helpers.GetTextBetween(RssDoc, "'VIDEO_TITLE': '", "'", 0);
+			string sTitle = Helpers.GetTextBetween(html, "'VIDEO_TITLE': '", "'", 0);
 
-			if (sTitle == "") sTitle = Helpers.GetTextBetween(RssDoc, "\"title\" content=\"", "\"", 0);
-			if (sTitle == "") sTitle = Helpers.GetTextBetween(RssDoc, "&title=", "&", 0);
+			if (sTitle == "") sTitle = Helpers.GetTextBetween(html, "\"title\" content=\"", "\"", 0);
+			if (sTitle == "") sTitle = Helpers.GetTextBetween(html, "&title=", "&", 0);
 			sTitle = sTitle.Replace("\\", "").Replace("'", "&#39;").Replace("\"", "&quot;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("+", " ");
 
 			return sTitle;
